@@ -1,0 +1,7 @@
+namespace GALREVAN.Metadata.Business.Configs
+{
+    public class MetadataDBSettings
+    {
+        public string ConnectionString { get; set; }
+    }
+}

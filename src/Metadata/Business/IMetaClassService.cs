@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using GALREVAN.Framework.Common;
+using GALREVAN.Metadata.Entities;
+
+namespace GALREVAN.Metadata.Business
+{
+    public interface IMetaClassService
+    {
+        Task<Pagination<MetaClass>> GetAllAsync(Guid applicationId, MetaClassQueryModel queryModel);
+
+        Task<MetaClass> FindAsync(Guid applicationId, Guid id);
+
+        Task<MetaClass> FindByCodeAsync(Guid applicationId, string code);
+
+        Task<bool> IsCodeAvailable(Guid applicationId, string code, Guid? id);
+
+        Task<MetaClass> SaveAsync(Guid applicationId, MetaClass metaClass);
+
+        Task<IEnumerable<MetaClass>> SaveAsync(Guid applicationId, IEnumerable<MetaClass> metaClasses);
+
+        Task<MetaClass> DeleteAsync(Guid applicationId, Guid id);
+
+        Task<List<MetaClass>> DeleteManyAsync(Guid applicationId, Guid[] deleteIds);
+
+        Task<MetaClass> DeleteByCodeAsync(Guid applicationId, string code);
+    }
+}
