@@ -68,7 +68,7 @@ namespace GALREVAN.Metadata.BusinessPostgresql.Implementations
 
         public virtual async Task<IEnumerable<MetaClass>> ListAllWithoutCacheAsync(Guid applicationId)
         {
-            var metaClasses = await _dataContext.MetaClasses
+            var metaClasses = await _dataContext.MetaClasses.AsNoTracking()
                 .Where(x => x.ApplicationId == applicationId)
                 .ToListAsync();
 
@@ -249,9 +249,7 @@ namespace GALREVAN.Metadata.BusinessPostgresql.Implementations
                     currentMetaClass.IsDeleted = false;
                     currentMetaClass.LastModifiedOnDate = DateTime.UtcNow;
 
-                    // The incoming object is attached here, while the returned object is
-                    // currentMetaClass.
-                    _dataContext.MetaClasses.Update(metaClass);
+                    _dataContext.MetaClasses.Update(currentMetaClass);
                     
                     updated.Add(currentMetaClass);
                 }

@@ -85,6 +85,50 @@ namespace GALREVAN.Metadata.BusinessPostgresql.Tests
         }
 
         [Fact]
+        public async Task Save_UpdatesAnExistingMetaClassById()
+        {
+            var created = await Save("customer", "Customer", "name");
+            var change = new MetaClass
+            {
+                Id = created.Id,
+                Code = "customer",
+                FriendlyName = "Customer 2",
+                MetaFields = new List<MetaField> { new MetaField { Name = "email" } }
+            };
+
+            var updated = await Service(s => s.SaveAsync(_applicationId, change));
+            var found = await Service(s => s.FindAsync(_applicationId, created.Id));
+
+            foreach (var metaClass in new[] { updated, found })
+            {
+                Assert.Equal("Customer 2", metaClass.FriendlyName);
+                Assert.Equal("email", Assert.Single(metaClass.MetaFields).Name);
+                Assert.Equal(_applicationId, metaClass.ApplicationId);
+                Assert.Equal(created.CreatedOnDate, metaClass.CreatedOnDate, TimeSpan.FromMilliseconds(1));
+            }
+        }
+
+        [Fact]
+        public async Task BulkSave_UpdatesByCodeAddsNewAndRevivesDeleted()
+        {
+            var order = await Save("order", "Order");
+            await Save("invoice");
+            await Service(s => s.DeleteByCodeAsync(_applicationId, "invoice"));
+
+            var saved = await Service(s => s.SaveAsync(_applicationId, new[]
+            {
+                new MetaClass { Code = "order", FriendlyName = "Order 2" },
+                new MetaClass { Code = "invoice" },
+                new MetaClass { Code = "product" }
+            }));
+
+            Assert.Equal(order.Id, saved.First().Id);
+            Assert.Equal("Order 2", (await Service(s => s.FindAsync(_applicationId, order.Id))).FriendlyName);
+            var listed = await Service(s => s.GetAllAsync(_applicationId, new MetaClassQueryModel { Sort = "code" }));
+            Assert.Equal(new[] { "invoice", "order", "product" }, listed.Content.Select(x => x.Code));
+        }
+
+        [Fact]
         public async Task IsCodeAvailable_FreeTakenAndOwnCode()
         {
             var created = await Save("customer");
