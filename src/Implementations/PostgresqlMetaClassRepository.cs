@@ -52,7 +52,7 @@ namespace GALREVAN.Metadata.BusinessPostgresql.Implementations
 
         /// <summary>
         /// The cached list is every row of the application, including ones marked deleted, so
-        /// lookups built on it can return deleted entries.
+        /// ListByIdsAsync can return deleted entries; FindAsync and FindByCodeAsync skip them.
         /// </summary>
         public virtual async Task<IEnumerable<MetaClass>> ListAllAsync(Guid applicationId)
         {
@@ -124,14 +124,14 @@ namespace GALREVAN.Metadata.BusinessPostgresql.Implementations
         {
             var metaClasses = await ListAllAsync(applicationId);
 
-            return metaClasses.FirstOrDefault(x => x.Id == id);
+            return metaClasses.FirstOrDefault(x => x.Id == id && !x.IsDeleted);
         }
 
         public virtual async Task<MetaClass> FindByCodeAsync(Guid applicationId, string code)
         {
             var metaClasses = await ListAllAsync(applicationId);
 
-            return metaClasses.FirstOrDefault(x => x.Code == code);
+            return metaClasses.FirstOrDefault(x => x.Code == code && !x.IsDeleted);
         }
 
         /// <summary>
@@ -140,8 +140,7 @@ namespace GALREVAN.Metadata.BusinessPostgresql.Implementations
         /// </summary>
         public virtual async Task<MetaClass> DeleteAsync(Guid applicationId, Guid id)
         {
-            // The lookup goes through the cached list, so a stale or already deleted entry can
-            // still be found here.
+            // The lookup goes through the cached list, so a stale entry can still be found here.
             var metaClassUpdate = await FindAsync(applicationId, id);
 
             if (metaClassUpdate == null)

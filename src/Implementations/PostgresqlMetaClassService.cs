@@ -57,8 +57,8 @@ namespace GALREVAN.Metadata.BusinessPostgresql.Implementations
 
         public async Task<MetaClass> SaveAsync(Guid applicationId, MetaClass metaClass)
         {
-            // The code lookup uses the cached list, which includes deleted entries, so the code of
-            // a deleted entry also counts as taken.
+            // The code lookup skips deleted entries, so a deleted code is free and saving it
+            // revives that row.
             var item = await _metaClassRepository.FindByCodeAsync(applicationId, metaClass.Code);
 
             if (item != null)

@@ -171,20 +171,25 @@ namespace GALREVAN.Metadata.BusinessPostgresql.Tests
             await Save("third");
 
             var deleted = await Service(s => s.DeleteAsync(_applicationId, first.Id));
-            var reloaded = await Service(s => s.FindAsync(_applicationId, first.Id));
+            var reloaded = Assert.Single(await _fixture.Run<IMetaClassRepository, IEnumerable<MetaClass>>(r => r.ListByIdsAsync(_applicationId, new[] { first.Id })));
             Assert.NotSame(deleted, reloaded);
             Assert.True(reloaded.IsDeleted);
+            Assert.Null(await Service(s => s.FindAsync(_applicationId, first.Id)));
             var unknown = await Assert.ThrowsAsync<ArgumentException>(() => Service(s => s.DeleteAsync(_applicationId, Guid.NewGuid())));
             Assert.Equal("MetaClassNotFound", unknown.Message);
 
             var many = await Service(s => s.DeleteManyAsync(_applicationId, new[] { second.Id, Guid.NewGuid() }));
             Assert.Equal(second.Id, Assert.Single(many).Id);
-            Assert.True((await Service(s => s.FindAsync(_applicationId, second.Id))).IsDeleted);
+            Assert.Null(await Service(s => s.FindAsync(_applicationId, second.Id)));
 
             Assert.True((await Service(s => s.DeleteByCodeAsync(_applicationId, "third"))).IsDeleted);
             var again = await Assert.ThrowsAsync<ArgumentException>(() => Service(s => s.DeleteByCodeAsync(_applicationId, "third")));
             Assert.Equal("MetaClassNotFound", again.Message);
+            Assert.Null(await Service(s => s.FindByCodeAsync(_applicationId, "third")));
             Assert.Equal(0, (await Service(s => s.GetAllAsync(_applicationId, new MetaClassQueryModel()))).TotalCount);
+
+            Assert.False((await Save("third")).IsDeleted);
+            Assert.Equal("third", Assert.Single((await Service(s => s.GetAllAsync(_applicationId, new MetaClassQueryModel()))).Content).Code);
         }
 
         [Fact]
